@@ -9,11 +9,11 @@ namespace DigitalLoader
 {
     internal sealed class MainForm : Form
     {
-        private const string DefaultManifest =
-            "https://github.com/" + OwnerRepo + "/releases/latest/download/latest.json";
-        private const string ReleaseBase =
-            "https://github.com/" + OwnerRepo + "/releases/download/";
-        private const string ApiBase = "https://api.github.com";
+        private static readonly string DefaultManifest =
+            Pick("github", "https://github.com/") + OwnerRepo + "/releases/latest/download/latest.json";
+        private static readonly string ReleaseBase =
+            Pick("github", "https://github.com/") + OwnerRepo + "/releases/download/";
+        private static readonly string ApiBase = Pick("api", "https://api.github.com");
         private const string OwnerRepo = "taldemex/digital-launcher";
         private const int W = 480, H = 350, CapH = 42, Pad = 24, Radius = 20, Col = W - Pad * 2;
 
@@ -246,7 +246,7 @@ namespace DigitalLoader
                     UI(() => { _primary.Text = "Повторить"; _primary.Enabled = true; });
                     return;
                 }
-                UI(() => _primary.Enabled = true);
+                UI(() => { _primary.Text = "Скачать"; _primary.Enabled = true; });
             }) { IsBackground = true }.Start();
         }
 
@@ -317,6 +317,7 @@ namespace DigitalLoader
         {
             if (_ready != "") { Run(_ready); Close(); return; }
             if (_busy) { _cancel = true; Say("Отменяю…", ""); return; }
+            if (string.IsNullOrEmpty(_exeUrl)) { _primary.Enabled = false; Check(); return; }   // канал не ответил — проверяем снова
             Start();
         }
 
