@@ -46,25 +46,21 @@ namespace DigitalLoader.Stubs
         private void Answer(HttpListenerContext c)
         {
             string[] p = c.Request.Url.AbsolutePath.Trim('/').Split('/');
-            string file = null;
-            if (p.Length == 5 && p[0] == "repos" && p[3] == "releases" && p[4] == "latest")
+            string tag = Newest(), file = null;
+            if (p.Length == 5 && p[0] == "repos" && p[3] == "releases" && p[4] == "latest" && tag != null)
             {
-                string tag = Newest();
-                if (tag != null)
-                {
-                    byte[] body = Encoding.UTF8.GetBytes("{\"tag_name\": \"" + tag + "\"}");
-                    c.Response.ContentType = "application/json";
-                    c.Response.ContentLength64 = body.Length;
-                    c.Response.OutputStream.Write(body, 0, body.Length);
-                    return;
-                }
+                byte[] body = Encoding.UTF8.GetBytes("{\"tag_name\": \"" + tag + "\"}");
+                c.Response.ContentType = "application/json";
+                c.Response.ContentLength64 = body.Length;
+                c.Response.OutputStream.Write(body, 0, body.Length);
+                return;
             }
-            else if (p.Length == 6 && p[2] == "releases" && p[3] == "download")
+            if (p.Length == 6 && p[2] == "releases" && p[3] == "download")
                 file = Path.Combine(_root, p[4], p[5]);
-            else if (p.Length == 6 && p[2] == "releases" && p[3] == "latest" && p[4] == "download" && Newest() != null)
-                file = Path.Combine(_root, Newest(), p[5]);
+            else if (p.Length == 6 && p[2] == "releases" && p[3] == "latest" && p[4] == "download" && tag != null)
+                file = Path.Combine(_root, tag, p[5]);
 
-            if (file == null || p.Any(s => s == "..") || !File.Exists(file))
+            if (file == null || !File.Exists(file))
             {
                 c.Response.StatusCode = 404;
                 return;
