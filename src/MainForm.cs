@@ -337,7 +337,7 @@ namespace DigitalLoader
             var clock = System.Diagnostics.Stopwatch.StartNew();
             try
             {
-                System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(_dest));
+                System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(_dest)));
                 var http = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(_exeUrl);
                 http.UserAgent = "DigitalLoader";
                 http.Timeout = 20000;
@@ -382,7 +382,7 @@ namespace DigitalLoader
                 {
                     if (System.IO.File.Exists(_dest)) System.IO.File.Delete(_dest);
                 }
-                catch (System.IO.IOException)
+                catch (Exception ex) when (ex is System.IO.IOException || ex is UnauthorizedAccessException)
                 {
                     throw new Exception("Лаунчер сейчас запущен. Закрой его и нажми «Повторить».");
                 }

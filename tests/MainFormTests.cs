@@ -74,6 +74,23 @@ namespace DigitalLoader.Tests
         }
 
         [Fact]
+        public void RelativeDest_LandsInCurrentFolder()
+        {
+            Release("1.5.0", null);
+            string cwd = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = _dir;
+            try
+            {
+                Open("", "DigitalLauncher.exe");
+                WaitFor("Последняя версия 1.5.0");
+                Button("_primary").Press();
+                WaitFor("Готово — лаунчер установлен");
+                Assert.True(File.Exists(Dest));
+            }
+            finally { Environment.CurrentDirectory = cwd; }
+        }
+
+        [Fact]
         public void ShaMismatch_FailsWithoutWritingTarget()
         {
             Release("1.4.0", null, new string('0', 64));
@@ -129,11 +146,11 @@ namespace DigitalLoader.Tests
 
         // ---------- помощники ----------
 
-        private void Open(string settings)
+        private void Open(string settings, string dest = null)
         {
             File.WriteAllText(Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "DigitalLoader.json"),
                 "{\"api\": \"http://127.0.0.1:" + HubPort + "\", \"github\": \"http://127.0.0.1:" + HubPort + "/\", " +
-                "\"dest\": \"" + Dest + "\"" + settings + "}");
+                "\"dest\": \"" + (dest ?? Dest) + "\"" + settings + "}");
             _form = new MainForm();
             _form.Show();
         }
