@@ -216,7 +216,7 @@ namespace DigitalLoader
                     else
                     {
                         string manifest = Pick("manifest", null);
-                        if (string.IsNullOrEmpty(manifest)) manifest = NewestChannel();
+                        if (string.IsNullOrEmpty(manifest)) manifest = NewestManifest();
                         var req = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(manifest);
                         req.UserAgent = "DigitalLoader";
                         req.Timeout = 12000;
@@ -254,7 +254,7 @@ namespace DigitalLoader
         /// Адрес манифеста последнего релиза по данным GitHub API.
         /// Если GitHub не ответил или не отдал тег — адрес по умолчанию.
         /// </summary>
-        private static string NewestChannel()
+        private static string NewestManifest()
         {
             try
             {
