@@ -342,7 +342,7 @@ namespace DigitalLoader
                 http.UserAgent = "DigitalLoader";
                 http.Timeout = 20000;
                 http.ReadWriteTimeout = 60000;
-                using (var resp = (System.Net.HttpWebResponse)http.GetResponse())
+                using (var resp = http.GetResponse())
                 using (var net = resp.GetResponseStream())
                 using (var file = new System.IO.FileStream(partial, System.IO.FileMode.Create,
                                                           System.IO.FileAccess.Write, System.IO.FileShare.None, 65536))
@@ -362,11 +362,10 @@ namespace DigitalLoader
                         lastDone = done; lastMs = now;
 
                         int pct = _total > 0 ? (int)(done * 100 / _total) : 0;
-                        string head = "Скачиваю лаунчер";
                         string det = Mb(done) + " из " + Mb(_total) + " · " + speed.ToString("0.#") + " МБ/с";
                         double val = _total > 0 ? (double)done / _total : 0;
                         string pctText = _total > 0 ? pct + "%" : Mb(done);
-                        UI(() => { _bar.Value = val; _pct.Text = pctText; _status.Text = head; _detail.Text = det; });
+                        UI(() => { _bar.Value = val; _pct.Text = pctText; _status.Text = "Скачиваю лаунчер"; _detail.Text = det; });
                     }
                 }
 
