@@ -435,7 +435,7 @@ namespace DigitalLoader
                 Type shellType = Type.GetTypeFromProgID("WScript.Shell");
                 if (shellType == null) return null;
                 dynamic shell = Activator.CreateInstance(shellType);
-                string desktop = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
+                string desktop = DesktopDir();
                 dynamic lnk = shell.CreateShortcut(System.IO.Path.Combine(desktop, "Digital Launcher.lnk"));
                 lnk.TargetPath = exe;
                 lnk.WorkingDirectory = System.IO.Path.GetDirectoryName(exe);
